@@ -24,8 +24,8 @@ public class DateTime_TimeStamp
 
         // The epoch is converted to local time, so the result is in the machine's time zone.
         DateTime dtStart = TimeZone.CurrentTimeZone.ToLocalTime(new System.DateTime(1970, 1, 1));
-        // Each unit of timeStamp becomes 1000 ticks, that is 0.1 ms.
-        long lTime = timeStamp * 1000L;
+        // timeStamp counts seconds; each second is 10,000,000 ticks.
+        long lTime = timeStamp * 10000000L;
         TimeSpan toNow = new TimeSpan(lTime);
         DateTime dtResult = dtStart.Add(toNow);
         return dtResult;

@@ -16,7 +16,8 @@ namespace DataRun
             string fileDir = Application.StartupPath;
             string Folder = "/UploadFtp/";
             string dir;
-            dir = fileDir + Folder + DateTime.Now.ToString("yyyyMMdd");
+            dir = fileDir + Folder + DateTime.Now.ToString("yyyyMMdd") + "/";
+            Directory.CreateDirectory(dir);
             fileName = shopId + "_" + tableName + "_" + System.DateTime.Now.ToString("yyyyMMddHHmmss")+".txt";
             //新建本地文件存放数据
             string localFileName = dir + fileName;
