@@ -3,11 +3,7 @@ using System.Security.Cryptography;
 using System.Text;
 using Aliyun.Acs.Core;
 using Aliyun.Acs.Core.Exceptions;
-using Aliyun.Acs.Core.Http;
 using Aliyun.Acs.Core.Profile;
-using Aliyun.Acs.Dysmsapi;
-using Aliyun.Acs.Dysmsapi.Transform;
-using Aliyun.Acs.Dysmsapi.Model;
 using Aliyun.Acs.Dysmsapi.Model.V20170525;
 
 namespace DataRun

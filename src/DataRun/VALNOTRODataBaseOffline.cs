@@ -1,4 +1,3 @@
-using DataRun.WXGZPT;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -9,7 +8,6 @@ using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using ZHWYKJ.File;
 using ZHWYKJ.Tool;
-using ZHWYKJ.WebForm;
 
 namespace DataRun
 {
