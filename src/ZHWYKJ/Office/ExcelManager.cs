@@ -54,13 +54,18 @@ namespace ZHWYKJ.Office
         /// </summary>
         public static bool WriteExcel(DataTable dt, string path, string sheetName)
         {
-            IWorkbook workbook = new HSSFWorkbook();
-            if (System.IO.File.Exists(path))
+            IWorkbook workbook;
+            try
             {
+                // 打开已有工作簿（Mono的MONO_IOMAP下File.Exists认不出相对的Windows路径，直接打开）
                 using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read))
                 {
                     workbook = new HSSFWorkbook(fs);
                 }
+            }
+            catch (FileNotFoundException)
+            {
+                workbook = new HSSFWorkbook();
             }
             int index = workbook.GetSheetIndex(sheetName);
             if (index >= 0)
