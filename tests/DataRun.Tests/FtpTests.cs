@@ -58,9 +58,7 @@ namespace DataRun.Tests
             string shipped = File.ReadAllText(publicIni);
             RSAKey other = SecurityManager.RSAGenerateKeys();
             string body = SecurityManager.RSAPublicKeyFormatRemove(SecurityManager.RSAPublicKeyXmlToPem(other.PublicKey));
-            File.WriteAllText(publicIni, Convert.ToBase64String(new System.Security.Cryptography.DESCryptoServiceProvider()
-                .CreateEncryptor(System.Text.Encoding.ASCII.GetBytes(SettingManager.DES_KEY), System.Text.Encoding.ASCII.GetBytes(SettingManager.DES_IV))
-                .TransformFinalBlock(System.Text.Encoding.UTF8.GetBytes(body), 0, body.Length)));
+            File.WriteAllText(publicIni, Stand.Des(body));
             try
             {
                 Assert.Equal(0, Stand.Run("UploadFile"));

@@ -2,6 +2,8 @@ using System;
 using System.Data;
 using System.Diagnostics;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 using Npgsql;
 using Xunit;
 
@@ -80,6 +82,17 @@ namespace DataRun.Tests
                 DataTable dt = new DataTable();
                 dt.Load(Command(conn, sql, args).ExecuteReader());
                 return dt;
+            }
+        }
+
+        /// <summary>A value as setting.ini and public.ini keep it: DES with SettingManager's key and IV, Base64.</summary>
+        public static string Des(string text)
+        {
+            using (DESCryptoServiceProvider des = new DESCryptoServiceProvider())
+            {
+                byte[] input = Encoding.UTF8.GetBytes(text);
+                ICryptoTransform t = des.CreateEncryptor(Encoding.ASCII.GetBytes(SettingManager.DES_KEY), Encoding.ASCII.GetBytes(SettingManager.DES_IV));
+                return Convert.ToBase64String(t.TransformFinalBlock(input, 0, input.Length));
             }
         }
 

@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Security.Cryptography;
-using System.Text;
 using System.Windows.Forms;
 using Xunit;
 
@@ -17,28 +15,18 @@ namespace DataRun.Tests
             Assert.Equal(1, Stand.Run("EcouponOver", "NoSuchJob"));
         }
 
-        private static string Des(string text)
-        {
-            using (DESCryptoServiceProvider des = new DESCryptoServiceProvider())
-            {
-                byte[] input = Encoding.UTF8.GetBytes(text);
-                ICryptoTransform t = des.CreateEncryptor(Encoding.ASCII.GetBytes(SettingManager.DES_KEY), Encoding.ASCII.GetBytes(SettingManager.DES_IV));
-                return Convert.ToBase64String(t.TransformFinalBlock(input, 0, input.Length));
-            }
-        }
-
         [Fact]
         public void SettingManagerReadsTheEncryptedIniAndSkipsWhatIsMissing()
         {
             // SettingManager reads setting.ini beside the running executable: here the test host.
             string path = Path.Combine(Application.StartupPath, "setting.ini");
             File.WriteAllLines(path, new[] {
-                "[OracleDatabase]", "ServerIP=" + Des("10.1.1.1"), "ServerName=" + Des("nst"), "UserName=" + Des("u"), "UserPass=" + Des("p"),
-                "[SqlServerDatabase]", "ServerIP = " + Des("db") + " ", "ServerName=" + Des("store"), "UserName=" + Des("sa"), "UserPass=" + Des("x"),
-                "[FtpInfo]", "FtpIP=" + Des("ftp"), "FtpPort=" + Des("port"), "FtpUserName=" + Des("fu"), "FtpPass=" + Des("fp"), "FtpDir=" + Des("/"),
+                "[OracleDatabase]", "ServerIP=" + Stand.Des("10.1.1.1"), "ServerName=" + Stand.Des("nst"), "UserName=" + Stand.Des("u"), "UserPass=" + Stand.Des("p"),
+                "[SqlServerDatabase]", "ServerIP = " + Stand.Des("db") + " ", "ServerName=" + Stand.Des("store"), "UserName=" + Stand.Des("sa"), "UserPass=" + Stand.Des("x"),
+                "[FtpInfo]", "FtpIP=" + Stand.Des("ftp"), "FtpPort=" + Stand.Des("port"), "FtpUserName=" + Stand.Des("fu"), "FtpPass=" + Stand.Des("fp"), "FtpDir=" + Stand.Des("/"),
                 "FileDirServer=files/", "WebsiteDirServer=web/",
-                "[ShopInfo]", "ShopId=" + Des("007"),
-                "[WebService]", "Appcode=" + Des("abc"), "PathTable=" + Des("http://h/t"),
+                "[ShopInfo]", "ShopId=" + Stand.Des("007"),
+                "[WebService]", "Appcode=" + Stand.Des("abc"), "PathTable=" + Stand.Des("http://h/t"),
             });
             try
             {
