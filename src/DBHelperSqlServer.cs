@@ -119,8 +119,8 @@ public class DBHelperSqlServer
         {
             Close(cmd);
         }
-        // Fill errors are logged, not rethrown. If no table was filled, Tables[0] throws here.
-        return rtnVal.Tables[0];
+        // Fill errors are logged, not rethrown. If no table was filled, an empty table is returned.
+        return rtnVal.Tables.Count > 0 ? rtnVal.Tables[0] : new DataTable();
     }
     /// <summary>
     /// 返回表
@@ -151,7 +151,7 @@ public class DBHelperSqlServer
             cmd.Parameters.Clear();
             Close(cmd);
         }
-        return rtnVal.Tables[0];
+        return rtnVal.Tables.Count > 0 ? rtnVal.Tables[0] : new DataTable();
     }
 
     #region 批量保存数据库表   Bulkcopy
@@ -275,15 +275,17 @@ public class DBHelperSqlServer
             }
 
             //保存web的数据到临时表
-            SqlBulkCopy cpy = new SqlBulkCopy(_connStr);
-            for (int i = 0; i < lstFrom.Count; i++)////只保存要插入的列
+            using (SqlBulkCopy cpy = new SqlBulkCopy(_connStr))
             {
-                cpy.ColumnMappings.Add(lstFrom[i], lstFrom[i]);
+                for (int i = 0; i < lstFrom.Count; i++)////只保存要插入的列
+                {
+                    cpy.ColumnMappings.Add(lstFrom[i], lstFrom[i]);
+                }
+                // The timeout is in seconds; 6000 is 100 minutes.
+                cpy.BulkCopyTimeout = 6000;
+                cpy.DestinationTableName = tmpTable;
+                cpy.WriteToServer(dtTmp);
             }
-            // The timeout is in seconds; 6000 is 100 minutes.
-            cpy.BulkCopyTimeout = 6000;
-            cpy.DestinationTableName = tmpTable;
-            cpy.WriteToServer(dtTmp);
           
             //更新本库
             StringBuilder sbWhere = new StringBuilder();

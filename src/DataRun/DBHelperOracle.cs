@@ -270,6 +270,7 @@ namespace DataRun
             {
                 Log.AddErrorLog("GetReader", e);
                Log.AddErrorLog("GetReader", "safeSql:" + safeSql);
+                Close(cmd);
             }
             return reader;
             
@@ -298,6 +299,7 @@ namespace DataRun
             {
                 Log.AddErrorLog("GetReader", e);
                 Log.AddErrorLog("GetReader", "sql:" + sql);
+                Close(cmd);
             }
             return reader;
             
@@ -328,7 +330,7 @@ namespace DataRun
                 Close(cmd);
 
             }
-            return ds.Tables[0];
+            return ds.Tables.Count > 0 ? ds.Tables[0] : new DataTable();
         }
         /// <summary>
         /// 执行条件查询语句返回DataTable
@@ -360,7 +362,7 @@ namespace DataRun
                 Close(cmd);
                 
             }
-            return ds.Tables[0];
+            return ds.Tables.Count > 0 ? ds.Tables[0] : new DataTable();
         }
         /// <summary>
         /// 执行存储过程返回执行结果
@@ -482,7 +484,7 @@ namespace DataRun
                 Close(cmd);
                 
             }
-            return ds.Tables[0];
+            return ds.Tables.Count > 0 ? ds.Tables[0] : new DataTable();
 
         }
 
@@ -644,6 +646,11 @@ namespace DataRun
                 string[] commonColumnsName = brcommonColumns;
                 string tableName_tmp = tableName + "_TMP";        //新建临时表名称
                 string[] primaryKeys = getTablePrimaryKeyfromDatabase(tableName);
+                if (primaryKeys.Length <= 0)
+                {
+                    Log.AddErrorLog(tableName, "无主键");
+                    return false;
+                }
                 string sqlKey = string.Empty;
                 if (primaryKeys.Length > 0)
                 {
@@ -687,16 +694,18 @@ namespace DataRun
                     dtClone.Rows.Add(dr);
                 }
                 dt = dtClone;
-                OracleBulkCopy bulkCopy = new OracleBulkCopy(_connStr);
-                for (int i = 0; i < commonColumnsName.Length; i++)
+                using (OracleBulkCopy bulkCopy = new OracleBulkCopy(_connStr))
                 {
-                    //第一个为 dt对应字段 第二个为数据库字段
-                    bulkCopy.ColumnMappings.Add(commonColumnsName[i], brcommonColumns[i]);
+                    for (int i = 0; i < commonColumnsName.Length; i++)
+                    {
+                        //第一个为 dt对应字段 第二个为数据库字段
+                        bulkCopy.ColumnMappings.Add(commonColumnsName[i], brcommonColumns[i]);
+                    }
+                    bulkCopy.BulkCopyTimeout = 6000;
+                    bulkCopy.BatchSize = 20000 / commonColumnsName.Length;
+                    bulkCopy.DestinationTableName = tableName_tmp;
+                    bulkCopy.WriteToServer(dt);
                 }
-                bulkCopy.BulkCopyTimeout = 6000;
-                bulkCopy.BatchSize = 20000 / commonColumnsName.Length;
-                bulkCopy.DestinationTableName = tableName_tmp;
-                bulkCopy.WriteToServer(dt);
                 //更新正式表并且插入数据
                 System.Text.StringBuilder keyEqualsBd = new System.Text.StringBuilder();
                 for (int i = 0; i < primaryKeys.Length; i++)

@@ -239,10 +239,13 @@ namespace DDTek.Oracle
         public override IEnumerator GetEnumerator() => new DbEnumerator(this);
     }
 
-    public class OracleBulkCopy
+    public class OracleBulkCopy : IDisposable
     {
         readonly string connectionString;
         public OracleBulkCopy(string connectionString) { this.connectionString = connectionString; }
+
+        // WriteToServer opens and closes its own connection: nothing is held between calls
+        public void Dispose() { }
 
         public Dictionary<string, string> ColumnMappings { get; } = new Dictionary<string, string>(); // source -> destination
         public int BulkCopyTimeout { get; set; }

@@ -74,6 +74,24 @@ namespace DataRun.Tests
         }
 
         [Fact]
+        public void PublickPrivateKeyLogsAFailedQueryAndTheNextJobStillRuns()
+        {
+            Stand.Exec("nst", "delete from valnotro_ecoupon");
+            Stand.Exec("nst", "insert into valnotro_ecoupon (ecoupon_id, flag_state, time_limit_end) values ('E1', 1, localtimestamp - interval '1 day')");
+            Stand.Exec("nst", "alter table rydab rename to rydab_away");
+            try
+            {
+                Assert.Equal(0, Stand.Run("PublickPrivate_Key", "EcouponOver"));
+            }
+            finally
+            {
+                Stand.Exec("nst", "alter table rydab_away rename to rydab");
+            }
+            Assert.Equal("3", One("select flag_state from valnotro_ecoupon"));
+            Assert.Contains("ExecuteSelectCommand", Stand.ErrorLog());
+        }
+
+        [Fact]
         public void PublickPrivateKeyFillsOnlyUsersWithoutKey()
         {
             Stand.Exec("nst", "delete from rydab");

@@ -41,12 +41,12 @@ namespace DataRun.Tests
         }
 
         [Fact]
-        public void ExecuteSelectCommandWithBadStatementLogsAndThrows()
+        public void ExecuteSelectCommandWithBadStatementLogsAndReturnsAnEmptyTable()
         {
             string before = HostLog();
 
-            // the SqlException is logged; then Tables[0] of the empty DataSet throws
-            Assert.Throws<IndexOutOfRangeException>(() => Store().ExecuteSelectCommand("select * from nosuchtable"));
+            // the SqlException is logged; the caller gets no rows
+            Assert.Equal(0, Store().ExecuteSelectCommand("select * from nosuchtable").Rows.Count);
 
             string added = HostLog().Substring(before.Length);
             Assert.Contains("ExecuteSelectCommand", added);
