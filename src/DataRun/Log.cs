@@ -18,9 +18,8 @@ namespace DataRun
             logMsg.Append("方法名：").AppendLine(methodName);
             logMsg.Append("错误消息：").AppendLine(ex.Message);
             logMsg.Append("错误源头：").AppendLine(ex.Source);
-            // TargetSite is null for an exception that was never thrown, and ToString then throws
-            // here.
-            logMsg.Append("错误方法：").AppendLine(ex.TargetSite.ToString());
+            // TargetSite is null for an exception that was never thrown; the line is then left empty.
+            logMsg.Append("错误方法：").AppendLine(Convert.ToString(ex.TargetSite));
             logMsg.Append("堆栈跟踪：").AppendLine(ex.StackTrace);
             logMsg.AppendLine("************************************************************************************************************************************");
             logMsg.AppendLine();

@@ -73,9 +73,10 @@ namespace DataRun
                 Image image = qrCodeEncoder.Encode(link, Encoding.UTF8);
             
                 // The plain code is written first, so the file exists even when no logo is given.
-                FileStream fileStream = new FileStream(filePath, FileMode.OpenOrCreate, FileAccess.Write);
-                image.Save(fileStream, ImageFormat.Jpeg);
-                fileStream.Close();
+                using (FileStream fileStream = new FileStream(filePath, FileMode.Create, FileAccess.Write))
+                {
+                    image.Save(fileStream, ImageFormat.Jpeg);
+                }
 
                 //如果logo文件存在，则合并生成带logo的二维码图片
                 if (!string.IsNullOrEmpty(logopath))
@@ -88,7 +89,9 @@ namespace DataRun
                         // The logo is forced square at a quarter of the code width: a 200 px code
                         // gets a 50 x 50 logo. KiResizeImage returns null on failure, and the next
                         // use then throws, so Create returns false.
-                        logo = KiResizeImage(logo, bitmap_width, bitmap_width);
+                        System.Drawing.Image original = logo;
+                        logo = KiResizeImage(original, bitmap_width, bitmap_width);
+                        original.Dispose();
                     }
                     Graphics graphics = Graphics.FromImage(image);
                     // Centres the logo. With a 200 px code and a 50 px logo, x = 100 - 25 = 75.
