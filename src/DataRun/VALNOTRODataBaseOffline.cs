@@ -83,7 +83,9 @@ namespace DataRun
 
             string dateNow = DateTime.Now.ToString("yyyyMMdd");
 
-            string sqlStr = string.Format("select * from {0} where TB_FLAG=0", tableName);
+            //先把待上传的数据标为2（上传中），只导出和标记这些数据，其间新写入的数据留到下次
+            sqlserver.ExecuteNonQuery(string.Format("update {0} set TB_FLAG=2 where TB_FLAG=0", tableName));
+            string sqlStr = string.Format("select * from {0} where TB_FLAG=2", tableName);
             DataTable dt = sqlserver.ExecuteSelectCommand(sqlStr);
             if (dt == null || dt.Rows.Count <= 0)
             {
@@ -107,7 +109,7 @@ namespace DataRun
 
             //修改数据
 
-            sqlStr = string.Format("update {0} set TB_FLAG=1,TB_RQ=GetDate() where TB_FLAG=0", tableName);
+            sqlStr = string.Format("update {0} set TB_FLAG=1,TB_RQ=GetDate() where TB_FLAG=2", tableName);
 
             bool flag = sqlserver.ExecuteNonQuery(sqlStr);
 
@@ -145,39 +147,44 @@ namespace DataRun
 
         private void FileUploadFtp()
         {
-            string dateNow = DateTime.Now.ToString("yyyyMMdd");
-            string dirPath = Application.StartupPath + "/UploadFtp/" + dateNow + "/";
-            FileInfo[] files = GetFileList(dirPath, "");
-            if (files.Length <= 0)
+            //之前几天上传失败的文件留在各自日期的目录下，一并重传
+            DirectoryInfo root = new DirectoryInfo(Application.StartupPath + "/UploadFtp/");
+            foreach (DirectoryInfo d in root.Exists ? root.GetDirectories() : new DirectoryInfo[0])
             {
-                return;
-            }
-
-            string sucDirPath = Application.StartupPath + "/UploadFtpSuccess/" + dateNow + "/";
-
-            if (!Directory.Exists(sucDirPath))
-            {
-                Directory.CreateDirectory(sucDirPath);
-            }
-
-            Log.AddErrorLog("", "setting.FtpIP:" + setting.FtpIP);
-            Log.AddErrorLog("", "setting.FtpPort:" + setting.FtpPort);
-            Log.AddErrorLog("", "setting.FtpUserName:" + setting.FtpUserName);
-
-            FtpManager ftp = new FtpManager(setting.FtpIP, setting.FtpPort, "VALNOTROUpload", setting.FtpUserName, setting.FtpPass);
-            ftp.CreateDirectory(dateNow);
-
-            ftp = new FtpManager(setting.FtpIP, setting.FtpPort, "VALNOTROUpload/" + dateNow, setting.FtpUserName, setting.FtpPass);
-            foreach (var file in files)
-            {
-                bool flag = ftp.UploadFile(file.FullName);
-                if (!flag)
+                string dateNow = d.Name;
+                string dirPath = Application.StartupPath + "/UploadFtp/" + dateNow + "/";
+                FileInfo[] files = GetFileList(dirPath, "");
+                if (files.Length <= 0)
                 {
-                    Log.AddErrorLog("上传失败", "将本地数据生成文件成功，ftp上传失败，文件：" + file.FullName);
                     continue;
                 }
 
-                System.IO.File.Move(file.FullName, sucDirPath + file.Name);
+                string sucDirPath = Application.StartupPath + "/UploadFtpSuccess/" + dateNow + "/";
+
+                if (!Directory.Exists(sucDirPath))
+                {
+                    Directory.CreateDirectory(sucDirPath);
+                }
+
+                Log.AddErrorLog("", "setting.FtpIP:" + setting.FtpIP);
+                Log.AddErrorLog("", "setting.FtpPort:" + setting.FtpPort);
+                Log.AddErrorLog("", "setting.FtpUserName:" + setting.FtpUserName);
+
+                FtpManager ftp = new FtpManager(setting.FtpIP, setting.FtpPort, "VALNOTROUpload", setting.FtpUserName, setting.FtpPass);
+                ftp.CreateDirectory(dateNow);
+
+                ftp = new FtpManager(setting.FtpIP, setting.FtpPort, "VALNOTROUpload/" + dateNow, setting.FtpUserName, setting.FtpPass);
+                foreach (var file in files)
+                {
+                    bool flag = ftp.UploadFile(file.FullName);
+                    if (!flag)
+                    {
+                        Log.AddErrorLog("上传失败", "将本地数据生成文件成功，ftp上传失败，文件：" + file.FullName);
+                        continue;
+                    }
+
+                    System.IO.File.Move(file.FullName, sucDirPath + file.Name);
+                }
             }
         }
 
@@ -273,6 +280,7 @@ namespace DataRun
                             catch (Exception ex)
                             {
                                 Log.AddErrorLog("DownloadFile", ex);
+                                continue;//读不出的文件留到下次
                             }
                             finally
                             {

@@ -29,11 +29,16 @@ namespace DataRun.Tests
         [Fact]
         public void UploadFileSendsTheTablesTheWebServiceNamesAndTheLeftovers()
         {
-            Clean(Server("VALNOTROUpload"), Path.Combine(Stand.ExeDir, "UploadFtp"), Path.Combine(Stand.ExeDir, "UploadFtpSuccess"));
+            string earlierServer = Path.Combine(Stand.Root, "ftproot", "VALNOTROUpload", "20000101");
+            Clean(Server("VALNOTROUpload"), earlierServer, Path.Combine(Stand.ExeDir, "UploadFtp"), Path.Combine(Stand.ExeDir, "UploadFtpSuccess"));
             Stand.Exec("store", "delete from HYK; insert into HYK (HYKBH,HYKH,XYJF,XFJF,TYBZ,TB_FLAG) values ('K1','H1',5,5,'否',0),('K2','H2',7,7,'否',0)");
             string leftover = Path.Combine(Stand.ExeDir, "UploadFtp", Today, "001-HYK-20000101000000.txt");
             Directory.CreateDirectory(Path.GetDirectoryName(leftover));
             File.WriteAllText(leftover, "[]");
+            // one left over from an earlier day, in that day's folder
+            string earlier = Path.Combine(Stand.ExeDir, "UploadFtp", "20000101", "001-HYK-20000101000001.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(earlier));
+            File.WriteAllText(earlier, "[]");
 
             Assert.Equal(0, Stand.Run("UploadFile"));
 
@@ -47,6 +52,8 @@ namespace DataRun.Tests
             Assert.Equal(0, Stand.Query("store", "select * from HYK where TB_FLAG<>1 or TB_RQ is null").Rows.Count);
             Assert.Empty(Directory.GetFiles(Path.Combine(Stand.ExeDir, "UploadFtp", Today)));
             Assert.Equal(2, Directory.GetFiles(Path.Combine(Stand.ExeDir, "UploadFtpSuccess", Today)).Length);
+            Assert.True(File.Exists(Path.Combine(earlierServer, "001-HYK-20000101000001.txt")));
+            Assert.True(File.Exists(Path.Combine(Stand.ExeDir, "UploadFtpSuccess", "20000101", "001-HYK-20000101000001.txt")));
         }
 
         [Fact]
