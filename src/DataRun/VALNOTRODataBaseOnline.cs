@@ -89,11 +89,13 @@ namespace DataRun
                     return;
                 }
 
-                string sql = string.Format("select {1} from {0} where TB_FLAG=0 and SHOP_ID=:SHOP_ID",
+                string sql = string.Format("select {1} from {0} where TB_FLAG=2 and SHOP_ID=:SHOP_ID",
                     tableName, rows);
                 OracleParameter[] op = new OracleParameter[] {
                     new OracleParameter(":SHOP_ID",shopId)
                 };
+                //先把待上传的数据标为2（上传中），只导出和标记这些数据，其间新写入的数据留到下次
+                db.ExecuteNonQuery(string.Format("update {0} set TB_FLAG=2 where TB_FLAG=0 and SHOP_ID=:SHOP_ID", tableName), new OracleParameter(":SHOP_ID", shopId));
                 DataTable dt = db.ExecuteSelectCommand(sql, op);
                 if (dt == null || dt.Rows.Count <= 0)
                 {
@@ -106,7 +108,7 @@ namespace DataRun
                 File.AppendAllText(localFile, json);
 
                 //更新本地，上传过的数据标记
-                sql = string.Format("update {0} set TB_FLAG=1,TB_RQ=SYSDATE where TB_FLAG=0 and SHOP_ID=:SHOP_ID", tableName);
+                sql = string.Format("update {0} set TB_FLAG=1,TB_RQ=SYSDATE where TB_FLAG=2 and SHOP_ID=:SHOP_ID", tableName);
 
                 bool flagRun = db.ExecuteNonQuery(sql, op);
                 if (!flagRun)
@@ -170,6 +172,7 @@ namespace DataRun
                             catch (Exception ex)
                             {
                                 Log.AddErrorLog("DownloadFile", ex);
+                                continue;//读不出的文件留到下次
                             }
                             finally
                             {
@@ -637,6 +640,7 @@ namespace DataRun
                         if (!flagSend)
                         {
                             Log.AddErrorLog("短信发送失败", "阿里云调用失败：" + tel);
+                            continue;
                         }
                         Log.AddErrorLog("短信发送成功", "发送手机号码：" + tel);
                         dtAfter.ImportRow(dt.Rows[i]);

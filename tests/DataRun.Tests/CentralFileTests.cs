@@ -57,6 +57,23 @@ namespace DataRun.Tests
         }
 
         [Fact]
+        public void ReadFileToDataBaseKeepsAFileItCannotRead()
+        {
+            string dir = Server("VALNOTROUpload");
+            string success = Server("VALNOTROUploadSuccess");
+            Directory.CreateDirectory(dir);
+            // listed but not readable: a link whose file is not there yet
+            string file = Path.Combine(dir, "001-HYK-20261213100000.txt");
+            System.Diagnostics.Process.Start("ln", "-s /nonexistent/datarun \"" + file + "\"").WaitForExit();
+
+            Assert.Equal(0, Stand.Run("ReadFileToDataBase"));
+
+            Assert.Single(Directory.GetFiles(dir));
+            Assert.False(Directory.Exists(success) && Directory.GetFiles(success).Length > 0);
+            File.Delete(file);
+        }
+
+        [Fact]
         public void ReadFileToDataBaseKeepsTheFileOfATableWithoutPrimaryKey()
         {
             string dir = Server("VALNOTROUpload");
