@@ -12,16 +12,16 @@ using DataRun;
 /// </summary>
 public class DBHelperSqlServer
 {
-    private SqlConnection connString = null;
+    private SqlConnection connection = null;
     //数据库连接字符串
     private string _connStr;
-    public DBHelperSqlServer(string connection)
+    public DBHelperSqlServer(string connectionString)
     {
 
-        connString = new SqlConnection(connection);
+        connection = new SqlConnection(connectionString);
 
         // The raw string is kept for SqlBulkCopy, which opens its own connection.
-        _connStr = connection;
+        _connStr = connectionString;
     }
     /// <summary>
     ///打开数据库
@@ -75,7 +75,7 @@ public class DBHelperSqlServer
     {
         //受影响行数
         int rtnVal = -1;
-        SqlCommand cmd = new SqlCommand(safeSql, connString);
+        SqlCommand cmd = new SqlCommand(safeSql, connection);
         try
         {
             // This opens the connection directly rather than through Open. If the connection is
@@ -102,7 +102,7 @@ public class DBHelperSqlServer
     {
         //使用非连接结果集取结果
         DataSet rtnVal = new DataSet();
-        SqlCommand cmd = new SqlCommand(safeSql,connString);
+        SqlCommand cmd = new SqlCommand(safeSql,connection);
         try
         {
             // The result of Open is ignored; a failed open shows up as an exception from Fill.
@@ -131,7 +131,7 @@ public class DBHelperSqlServer
     {
         //使用非连接结果集取结果
         DataSet rtnVal = new DataSet();
-        SqlCommand cmd = new SqlCommand(sql, connString);
+        SqlCommand cmd = new SqlCommand(sql, connection);
         try
         {
             cmd.Parameters.AddRange(values);
@@ -237,12 +237,12 @@ public class DBHelperSqlServer
             // into", then adds the key. This result is later overwritten by the update and insert
             // results.
             rtnVal = ExecuteNonQuery(sql);
-           List<string> cd = new List<string>();
+           List<string> dateColumns = new List<string>();
             for (int i = 0; i < dtCol.Rows.Count; i++)
             {
                 if (dtCol.Rows[i]["data_type"].ToString().ToLower() == "datetime" || dtCol.Rows[i]["data_type"].ToString().ToLower() == "smalldatetime")
                 {
-                    cd.Add(dtCol.Rows[i]["column_name"].ToString());
+                    dateColumns.Add(dtCol.Rows[i]["column_name"].ToString());
                 }
             }
             //临时表列类型指定
@@ -250,7 +250,7 @@ public class DBHelperSqlServer
             {
                 // Datetime columns are retyped so the string values assigned below are parsed as
                 // dates.
-                if (cd.Contains(dtTmp.Columns[i].ColumnName))
+                if (dateColumns.Contains(dtTmp.Columns[i].ColumnName))
                 {
                     dtTmp.Columns[i].DataType = typeof(System.DateTime);
                 }
@@ -275,16 +275,16 @@ public class DBHelperSqlServer
             }
 
             //保存web的数据到临时表
-            using (SqlBulkCopy cpy = new SqlBulkCopy(_connStr))
+            using (SqlBulkCopy bulkCopy = new SqlBulkCopy(_connStr))
             {
                 for (int i = 0; i < lstFrom.Count; i++)////只保存要插入的列
                 {
-                    cpy.ColumnMappings.Add(lstFrom[i], lstFrom[i]);
+                    bulkCopy.ColumnMappings.Add(lstFrom[i], lstFrom[i]);
                 }
                 // The timeout is in seconds; 6000 is 100 minutes.
-                cpy.BulkCopyTimeout = 6000;
-                cpy.DestinationTableName = tmpTable;
-                cpy.WriteToServer(dtTmp);
+                bulkCopy.BulkCopyTimeout = 6000;
+                bulkCopy.DestinationTableName = tmpTable;
+                bulkCopy.WriteToServer(dtTmp);
             }
           
             //更新本库
@@ -303,8 +303,8 @@ public class DBHelperSqlServer
             // Substring(1) drops the leading comma and Substring(4) drops the leading " and". With
             // no shared columns, Substring on the empty set text throws, and the catch returns
             // false.
-            bool isExcuted = ExecuteNonQuery(sql);
-            if (isExcuted)
+            bool isExecuted = ExecuteNonQuery(sql);
+            if (isExecuted)
             {
                 rtnVal = true;
             }
@@ -312,8 +312,8 @@ public class DBHelperSqlServer
             sql = "insert into " + table + " (" + string.Join(",", quotedCols) + ") select " + string.Join(",", quotedCols) + " from " + tmpTable + " B" + " where not exists(select 1 from " + table + " A where " + sbWhere.ToString().Substring(4) + ")";
             // Inserts only keys not already in the table. It runs after the update, so updated
             // rows are not inserted again.
-            isExcuted = ExecuteNonQuery(sql);
-            if (isExcuted)
+            isExecuted = ExecuteNonQuery(sql);
+            if (isExecuted)
             {
                 rtnVal = true;
             }
@@ -349,7 +349,7 @@ public class DBHelperSqlServer
         try
         {
             // Fill opens and closes the connection itself when it is closed.
-            cmd = connString.CreateCommand();
+            cmd = connection.CreateCommand();
             cmd.CommandText = "exec sys.sp_pkeys @table_name = @tableName";
             cmd.Parameters.AddWithValue("@tableName", TableName ?? string.Empty);
             SqlDataAdapter sda = new SqlDataAdapter(cmd);

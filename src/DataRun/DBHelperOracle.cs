@@ -11,16 +11,16 @@ namespace DataRun
     /// </summary>
     public class DBHelperOracle
     {
-        private OracleConnection connString;
+        private OracleConnection connection;
         private string _connStr;
         /// <summary>
         /// 初始化连接字符串
         /// </summary>
-        /// <param name="connection"></param>
-        public DBHelperOracle(string connection)
+        /// <param name="connectionString"></param>
+        public DBHelperOracle(string connectionString)
         {
-            connString = new OracleConnection(connection);
-            _connStr = connection;
+            connection = new OracleConnection(connectionString);
+            _connStr = connectionString;
         }
         /// <summary>
         /// 执行增删改操作
@@ -30,10 +30,9 @@ namespace DataRun
         public bool ExecuteNonQuery(string safeSql)
         {
             int iResult = -1;
-            OracleCommand cmd = new OracleCommand(safeSql, connString);
+            OracleCommand cmd = new OracleCommand(safeSql, connection);
             //调用ADO.NET的事务处理
             OracleTransaction tx = null;
-            cmd.Transaction = tx; 
             try
             {
                 Open(cmd);
@@ -114,7 +113,7 @@ namespace DataRun
         public bool ExecuteNonQueryProcedure(string procedureName, params OracleParameter[] values)
         {
             int result = -1;
-            OracleCommand cmd = new OracleCommand(procedureName, connString);
+            OracleCommand cmd = new OracleCommand(procedureName, connection);
             cmd.CommandType = CommandType.StoredProcedure;
             cmd.BindByName = true;
             cmd.Parameters.AddRange(values);
@@ -156,7 +155,7 @@ namespace DataRun
         {
             int result = -1;
 
-            OracleCommand cmd = new OracleCommand(sql, connString);
+            OracleCommand cmd = new OracleCommand(sql, connection);
             //按参数名绑定参数，不按顺序绑定
             cmd.BindByName = true;
             cmd.Parameters.AddRange(values);
@@ -194,7 +193,7 @@ namespace DataRun
         public string ExecuteScalar(string safeSql)
         {
             string result = string.Empty;
-            OracleCommand cmd = new OracleCommand(safeSql, connString);
+            OracleCommand cmd = new OracleCommand(safeSql, connection);
             try
             {
                 Open(cmd);
@@ -227,7 +226,7 @@ namespace DataRun
         {
             string result = string.Empty;
 
-            OracleCommand cmd = new OracleCommand(sql, connString);
+            OracleCommand cmd = new OracleCommand(sql, connection);
             cmd.BindByName = true;
             cmd.Parameters.AddRange(values);
             try
@@ -258,7 +257,7 @@ namespace DataRun
         /// <returns>数据读取器</returns>
         public OracleDataReader GetReader(string safeSql)
         {
-             OracleCommand cmd =new OracleCommand(safeSql, connString);
+             OracleCommand cmd =new OracleCommand(safeSql, connection);
             OracleDataReader reader = null;
             try
             {
@@ -284,7 +283,7 @@ namespace DataRun
         public OracleDataReader GetReader(string sql, params OracleParameter[] values)
         {
 
-            OracleCommand cmd = new OracleCommand(sql, connString);
+            OracleCommand cmd = new OracleCommand(sql, connection);
             cmd.BindByName = true;
             cmd.Parameters.AddRange(values);
             OracleDataReader reader = null;
@@ -312,12 +311,12 @@ namespace DataRun
         public DataTable ExecuteSelectCommand(string safeSql)
         {
             DataSet ds = new DataSet();
-            OracleCommand cmd = new OracleCommand(safeSql, connString);
+            OracleCommand cmd = new OracleCommand(safeSql, connection);
             try
             {
                 Open(cmd);
-                OracleDataAdapter odapter = new OracleDataAdapter(cmd);
-                odapter.Fill(ds);
+                OracleDataAdapter adapter = new OracleDataAdapter(cmd);
+                adapter.Fill(ds);
             }
             catch (Exception e)
             {
@@ -341,14 +340,14 @@ namespace DataRun
         public DataTable ExecuteSelectCommand(string sql, params OracleParameter[] values)
         {
             DataSet ds = new DataSet();
-            OracleCommand cmd = new OracleCommand(sql, connString);
+            OracleCommand cmd = new OracleCommand(sql, connection);
             try
             {
                 cmd.BindByName = true;
                 cmd.Parameters.AddRange(values);
                 Open(cmd);
-                OracleDataAdapter odapter = new OracleDataAdapter(cmd);
-                odapter.Fill(ds);
+                OracleDataAdapter adapter = new OracleDataAdapter(cmd);
+                adapter.Fill(ds);
                 
             }
             catch (Exception e)
@@ -373,7 +372,7 @@ namespace DataRun
         public bool ExecuteStoredProcedure(string procedureName, params OracleParameter[] values)
         {
             bool result = true;
-            OracleCommand cmd = new OracleCommand(procedureName, connString);
+            OracleCommand cmd = new OracleCommand(procedureName, connection);
             cmd.CommandType = CommandType.StoredProcedure;
             try
             {
@@ -405,15 +404,15 @@ namespace DataRun
         {
             DataTable dt = null;
             DataSet ds = new DataSet();
-            OracleCommand cmd = new OracleCommand(procedureName, connString);
+            OracleCommand cmd = new OracleCommand(procedureName, connection);
             cmd.CommandType = CommandType.StoredProcedure;
             try
             {
                 cmd.BindByName = true;
                 cmd.Parameters.AddRange(values);
                 Open(cmd);
-                OracleDataAdapter odapter = new OracleDataAdapter(cmd);
-                odapter.Fill(ds);
+                OracleDataAdapter adapter = new OracleDataAdapter(cmd);
+                adapter.Fill(ds);
                 dt = ds.Tables[0];
                
             }
@@ -439,13 +438,13 @@ namespace DataRun
         {
             DataTable dt = null;
             DataSet ds = new DataSet();
-            cmd.Connection =connString;
+            cmd.Connection =connection;
             try
             {
                 
                 Open(cmd);
-                OracleDataAdapter odapter = new OracleDataAdapter(cmd);
-                odapter.Fill(ds);
+                OracleDataAdapter adapter = new OracleDataAdapter(cmd);
+                adapter.Fill(ds);
                 dt = ds.Tables[0];
                
             }
@@ -472,8 +471,8 @@ namespace DataRun
             try
             {
                 Open(cmd);
-                OracleDataAdapter odapter = new OracleDataAdapter(cmd);
-                odapter.Fill(ds);
+                OracleDataAdapter adapter = new OracleDataAdapter(cmd);
+                adapter.Fill(ds);
             }
             catch (Exception e)
             {
@@ -495,7 +494,7 @@ namespace DataRun
         /// <returns>Command命令</returns>
         public OracleCommand CreateCommand(string procedureName)
         {
-            OracleCommand cmd = connString.CreateCommand();
+            OracleCommand cmd = connection.CreateCommand();
             cmd.CommandType = CommandType.StoredProcedure;
             cmd.CommandText = procedureName;
             return cmd;
@@ -513,8 +512,8 @@ namespace DataRun
             {
                 Open(cmd);
                 
-                OracleDataAdapter odapter = new OracleDataAdapter(cmd);
-                odapter.Fill(ds);
+                OracleDataAdapter adapter = new OracleDataAdapter(cmd);
+                adapter.Fill(ds);
                
             }
             catch (Exception e)
@@ -539,9 +538,9 @@ namespace DataRun
         {
             OracleCommand cmd = new OracleCommand();
             int count = 0;
-            cmd.Connection = connString;
+            cmd.Connection = connection;
             Open(cmd);
-            OracleTransaction tx = connString.BeginTransaction();
+            OracleTransaction tx = connection.BeginTransaction();
             cmd.Transaction = tx;
             try
             {
@@ -578,16 +577,16 @@ namespace DataRun
         {
             OracleCommand cmd = new OracleCommand();
             int count = 0;
-            cmd.Connection = connString;
+            cmd.Connection = connection;
             Open(cmd);
-            OracleTransaction tx = connString.BeginTransaction();
+            OracleTransaction tx = connection.BeginTransaction();
             cmd.Transaction = tx;
             try
             {
                 foreach (KeyValuePair<string, OracleParameter[]> kvp in SQLStringList)
                 {
-                    string strsql = kvp.Key.ToString();
-                    OracleParameter[] cmdParms = (OracleParameter[])kvp.Value;
+                    string strsql = kvp.Key;
+                    OracleParameter[] cmdParms = kvp.Value;
                     cmd.BindByName = true;
                     cmd.Parameters.AddRange(cmdParms);
                     cmd.CommandText = strsql;
@@ -642,8 +641,7 @@ namespace DataRun
                         commonColumns.Add(oldColumnName);
                     }
                 }
-                string[] brcommonColumns = commonColumns.ToArray();
-                string[] commonColumnsName = brcommonColumns;
+                string[] commonColumnsName = commonColumns.ToArray();
                 string tableName_tmp = tableName + "_TMP";        //新建临时表名称
                 string[] primaryKeys = getTablePrimaryKeyfromDatabase(tableName);
                 if (primaryKeys.Length <= 0)
@@ -651,11 +649,7 @@ namespace DataRun
                     Log.AddErrorLog(tableName, "无主键");
                     return false;
                 }
-                string sqlKey = string.Empty;
-                if (primaryKeys.Length > 0)
-                {
-                    sqlKey = "alter table " + tableName_tmp + " add constraint pk_" + tableName_tmp + " primary key (" + string.Join(",", primaryKeys) + ")";
-                }
+                string sqlKey = "alter table " + tableName_tmp + " add constraint pk_" + tableName_tmp + " primary key (" + string.Join(",", primaryKeys) + ")";
                 OracleParameter[] pmts = new OracleParameter[] { new OracleParameter("tableNameTemp", tableName_tmp) };
                 result = ExecuteNonQueryProcedure("PRO_TB", pmts);
                 sql = "create table " + tableName_tmp + " as select * from " + tableName + " where 1=2";
@@ -699,7 +693,7 @@ namespace DataRun
                     for (int i = 0; i < commonColumnsName.Length; i++)
                     {
                         //第一个为 dt对应字段 第二个为数据库字段
-                        bulkCopy.ColumnMappings.Add(commonColumnsName[i], brcommonColumns[i]);
+                        bulkCopy.ColumnMappings.Add(commonColumnsName[i], commonColumnsName[i]);
                     }
                     bulkCopy.BulkCopyTimeout = 6000;
                     bulkCopy.BatchSize = 20000 / commonColumnsName.Length;
