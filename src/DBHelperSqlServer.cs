@@ -410,10 +410,8 @@ public class FileUpload
             {
                 fileName = listFile[i].FileName;
 
-                int filelength = listFile[i].ContentLength;
-
                 var headerTemplate = string.Format("Content-Disposition:form-data;name=\"{0}\";filename=\"{1}\"\r\nContent-Type:application/octet-stream\r\n\r\n", filearr[i], fileName);
-                byte[] headerbytes = System.Text.Encoding.UTF8.GetBytes(headerTemplate.ToString());
+                byte[] headerbytes = System.Text.Encoding.UTF8.GetBytes(headerTemplate);
                 System.IO.Stream fileStream = listFile[i].InputStream;
                 // The whole file is read into memory with a single Read call.
                 byte[] buffer = new Byte[fileStream.Length];
@@ -451,8 +449,8 @@ public class FileUpload
         }
         System.IO.Stream responseStream = httpWebResponse.GetResponseStream();
         StreamReader streamReader = new StreamReader(responseStream, System.Text.Encoding.UTF8);
-        string fileInfo = streamReader.ReadToEnd();
-        return fileInfo;
+        string responseText = streamReader.ReadToEnd();
+        return responseText;
     }
     /// <summary>
     /// Same upload, with the part names passed as an array parallel to listFile.
@@ -477,10 +475,8 @@ public class FileUpload
             for (int i = 0; i < listFile.Count; i++)
             {
                 fileName = listFile[i].FileName;
-
-                int filelength = listFile[i].ContentLength;
                 var headerTemplate = string.Format("Content-Disposition:form-data;name=\"{0}\";filename=\"{1}\"\r\nContent-Type:application/octet-stream\r\n\r\n", filekeys[i], fileName);
-                byte[] headerbytes = System.Text.Encoding.UTF8.GetBytes(headerTemplate.ToString());
+                byte[] headerbytes = System.Text.Encoding.UTF8.GetBytes(headerTemplate);
                 System.IO.Stream fileStream = listFile[i].InputStream;
                 byte[] buffer = new Byte[fileStream.Length];
                 fileStream.Read(buffer, 0, buffer.Length);
@@ -514,8 +510,8 @@ public class FileUpload
         }
         System.IO.Stream responseStream = httpWebResponse.GetResponseStream();
         StreamReader streamReader = new StreamReader(responseStream, System.Text.Encoding.UTF8);
-        string fileInfo = streamReader.ReadToEnd();
-        return fileInfo;
+        string responseText = streamReader.ReadToEnd();
+        return responseText;
     }
 
     /// <summary>
@@ -557,7 +553,7 @@ public class FileUpload
         }
         System.IO.Stream responseStream = httpWebResponse.GetResponseStream();
         StreamReader streamReader = new StreamReader(responseStream, System.Text.Encoding.UTF8);
-        string fileInfo = streamReader.ReadToEnd();
-        return fileInfo;
+        string responseText = streamReader.ReadToEnd();
+        return responseText;
     }
 }
