@@ -386,7 +386,7 @@ namespace DataRun
             try
             {
                 DBHelperOracle db = new DBHelperOracle(setting.OracleConnNST);
-                string sql = string.Format(@"select R.REFUND_ID,R.REFUND_FEE,R.PH,R.TRANSACTION_ID,R.TOTAL_FEE,S.SHOP_ID,R.HYKBH,H.HYKH,S.JF from SALE_ONLINE_BILL_REFUND R,SALE_ONLINE S,HYK H where S.PH=R.PH and R.HYKBH=H.HYKBH and R.FLAG_CONFIRM=0");
+                string sql = "select R.REFUND_ID,R.REFUND_FEE,R.PH,R.TRANSACTION_ID,R.TOTAL_FEE,S.SHOP_ID,R.HYKBH,H.HYKH,S.JF from SALE_ONLINE_BILL_REFUND R,SALE_ONLINE S,HYK H where S.PH=R.PH and R.HYKBH=H.HYKBH and R.FLAG_CONFIRM=0";
                 DataTable dt = db.ExecuteSelectCommand(sql);
 
 
@@ -412,9 +412,9 @@ namespace DataRun
                             refundFlag = "1";
                             orderStatusFlag = "5";
                         }
-                        string txtRefundFee = ((int)(Convert.ToDecimal(totalFee) * 100)).ToString();  //退款金额:订单金额,以分为单位
-                        string txtTotalFee = ((int)(Convert.ToDecimal(refundFee) * 100)).ToString();
-                        DataTable dtResult = WxAPI.WxPayApi.Refund("", transactionId, refundId, txtRefundFee, txtTotalFee,
+                        string txtTotalFee = ((int)(Convert.ToDecimal(totalFee) * 100)).ToString();  //订单金额,以分为单位
+                        string txtRefundFee = ((int)(Convert.ToDecimal(refundFee) * 100)).ToString();  //退款金额,以分为单位
+                        DataTable dtResult = WxAPI.WxPayApi.Refund("", transactionId, refundId, txtTotalFee, txtRefundFee,
                             wxData.MCH_ID, wxData.APP_ID, wxData.MCH_ID, wxData.MCH_KEY,
                             wxData.SSLCERT, wxData.SSLCERT_PASSWORD);
 

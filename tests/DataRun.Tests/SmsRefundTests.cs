@@ -104,8 +104,7 @@ namespace DataRun.Tests
         [Fact]
         public void OrderRefundConfirmBooksTheAcceptedRefundAndLeavesTheRefusedOne()
         {
-            // What the stand-in sees: total_fee = TOTAL_FEE*100 and refund_fee = REFUND_FEE*100 (the caller's
-            // txtRefundFee/txtTotalFee names are swapped, and so is their order, so the values land right).
+            // What the stand-in sees: total_fee = TOTAL_FEE*100 and refund_fee = REFUND_FEE*100.
             // The accepted one is a full refund (1000 of 1000 fen); the refused one asks 1200 of 1000.
             string ok = "RFOK" + Tag, no = "RFNO" + Tag;
             Stand.Exec("zhny", "delete from WX_PARAM where FLAG_PAYMENT='znxg'");
