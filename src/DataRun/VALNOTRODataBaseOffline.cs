@@ -37,15 +37,15 @@ namespace DataRun
                 dicParams.Add("tmp_timestamp", timestamp);
                 dicParams.Add("tmp_appcode", setting.Appcode);
                 string paramsStr = JsonConvert.SerializeObject(dicParams);
-                string k = SecurityManager.DESGenerateString(8);
+                string desKey = SecurityManager.DESGenerateString(8);
                 SecurityManager sm = new SecurityManager();
-                paramsStr = sm.DESEncrypt(paramsStr, k);
+                paramsStr = sm.DESEncrypt(paramsStr, desKey);
                 string publicKey = this.GetPublicKey();
-                k = SecurityManager.RSAEncrypt(k, publicKey);
-                string[] uploadFileNames ={ "tmp_shopId","tmp_params","tmp_key" };
-                string[] uploadFileValues = new string[] { shopId, paramsStr, k };
+                desKey = SecurityManager.RSAEncrypt(desKey, publicKey);
+                string[] formKeys ={ "tmp_shopId","tmp_params","tmp_key" };
+                string[] formValues = new string[] { shopId, paramsStr, desKey };
                 string uploadFilepath = setting.PathTable;
-                string fileRes = FileUpload.HttpUploadFileSingle(uploadFilepath, uploadFileNames, uploadFileValues);
+                string fileRes = FileUpload.HttpUploadFileSingle(uploadFilepath, formKeys, formValues);
                 JObject obj = (JObject)JsonConvert.DeserializeObject(fileRes);
                 string jsonData = obj["data"].ToString();
 
@@ -230,19 +230,19 @@ namespace DataRun
                     Directory.CreateDirectory(filepathSuccess);
                 }
                 FtpManager ftp = new FtpManager(setting.FtpIP, setting.FtpPort, "VALNOTRODownload", setting.FtpUserName, setting.FtpPass);
-                String[] lists1 = ftp.GetChildDirectoryList();
-                for (int i = 0; i < lists1.Length; i++)
+                String[] dateDirs = ftp.GetChildDirectoryList();
+                for (int i = 0; i < dateDirs.Length; i++)
                 {
-                    ftp = new FtpManager(setting.FtpIP, setting.FtpPort, "VALNOTRODownload/" + lists1[i], setting.FtpUserName, setting.FtpPass);
-                    String[] lists = ftp.GetChildDirectoryList();
-                    foreach (string item in lists)
+                    ftp = new FtpManager(setting.FtpIP, setting.FtpPort, "VALNOTRODownload/" + dateDirs[i], setting.FtpUserName, setting.FtpPass);
+                    String[] fileNames = ftp.GetChildDirectoryList();
+                    foreach (string item in fileNames)
                     {
                         if (!string.IsNullOrEmpty(item) && item.StartsWith(setting.ShopId))
                         {
-                            string localFile = filepath + lists1[i] + "/" + item;
+                            string localFile = filepath + dateDirs[i] + "/" + item;
                             if (!IsInsideFolder(filepath, localFile))
                             {
-                                Log.AddErrorLog("DownloadFile", "文件路径无效：" + lists1[i] + "/" + item);
+                                Log.AddErrorLog("DownloadFile", "文件路径无效：" + dateDirs[i] + "/" + item);
                                 continue;
                             }
                             bool flag = ftp.DownloadFile(item, localFile);

@@ -36,10 +36,10 @@ namespace DataRun
                     string tableNames = dtShop.Rows[i]["ONLINE_TO_OFFLINE"].ToString();
                     if (!string.IsNullOrEmpty(tableNames))
                     {
-                        string[] tableNameArry = tableNames.Split(',');
-                        for (int j = 0; j < tableNameArry.Length; j++)
+                        string[] tableNameArray = tableNames.Split(',');
+                        for (int j = 0; j < tableNameArray.Length; j++)
                         {
-                            string tableName = tableNameArry[j];
+                            string tableName = tableNameArray[j];
                             DataFileUpload(tableName, shopId);
                         }
                     }
@@ -627,12 +627,12 @@ namespace DataRun
             try
             {
                 DataTable dt = ZHWYKJ.Office.ExcelManager.GetExcelData(@"G:\示例省\示例公司\线下店\04_设计方案\发送短信\短信发送.XLS", "发送前");
-                int k = 0;
+                int count = 0;
                 DataTable dtAfter = dt.Clone();
                 StringBuilder sb = new StringBuilder();
                 for (int i = 0; i < dt.Rows.Count; i++)
                 {
-                    k++;
+                    count++;
                     string tel = dt.Rows[i]["手机号码"].ToString();
                     if (!string.IsNullOrEmpty(tel))
                     {
@@ -647,7 +647,7 @@ namespace DataRun
                         sb.Append(tel + ",");
                     }
                 }
-                Log.AddErrorLog("短信发送成功", "共：" + k.ToString());
+                Log.AddErrorLog("短信发送成功", "共：" + count.ToString());
                 Log.AddErrorLog("短信发送成功", JsonConvert.SerializeObject(dt));
                 Log.AddErrorLog("短信发送成功", sb.ToString());
                 ZHWYKJ.Office.ExcelManager.WriteExcel(dtAfter, @"G:\示例省\示例公司\线下店\04_设计方案\发送短信\短信发送.XLS", "发送后");
