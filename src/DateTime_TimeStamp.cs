@@ -43,7 +43,6 @@ public class DateTime_TimeStamp
         // gives 10,000,000 ticks, or 1 s.
         long lTime = long.Parse(timeStamp + "0000");
         TimeSpan toNow = new TimeSpan(lTime);
-        dtStart.Add(toNow);
         return dtStart.Add(toNow);
     }
 }

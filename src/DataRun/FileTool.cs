@@ -15,8 +15,7 @@ namespace DataRun
         {
             string fileDir = Application.StartupPath;
             string Folder = "/UploadFtp/";
-            string dir;
-            dir = fileDir + Folder + DateTime.Now.ToString("yyyyMMdd") + "/";
+            string dir = fileDir + Folder + DateTime.Now.ToString("yyyyMMdd") + "/";
             Directory.CreateDirectory(dir);
             fileName = shopId + "_" + tableName + "_" + System.DateTime.Now.ToString("yyyyMMddHHmmss")+".txt";
             //新建本地文件存放数据

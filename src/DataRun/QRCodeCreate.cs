@@ -95,8 +95,8 @@ namespace DataRun
                     }
                     Graphics graphics = Graphics.FromImage(image);
                     // Centres the logo. With a 200 px code and a 50 px logo, x = 100 - 25 = 75.
-                    int x = Convert.ToInt32(image.Width / 2 - logo.Width / 2);
-                    int y = Convert.ToInt32(image.Height / 2 - logo.Height / 2);
+                    int x = image.Width / 2 - logo.Width / 2;
+                    int y = image.Height / 2 - logo.Height / 2;
 
                     graphics.DrawImage(logo, new Rectangle(x, y, logo.Width, logo.Height), 0, 0, logo.Width, logo.Height, GraphicsUnit.Pixel);
                    

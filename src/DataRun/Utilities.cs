@@ -21,8 +21,7 @@ namespace DataRun
             DataTable dt2 = new DataTable();
             if (dt.Columns.Count > 0)
             {
-                int n;
-                n = dt.Columns.Count;
+                int n = dt.Columns.Count;
                 string[] s = new string[n];
                 for (int j = 0; j < n; j++)
                 {
@@ -72,8 +71,7 @@ namespace DataRun
             DataTable dt2 = new DataTable();
             if (dt.Columns.Count > 0)
             {
-                int n;
-                n = dt.Columns.Count;
+                int n = dt.Columns.Count;
                 string[] s = new string[n];
                 for (int j = 0; j < n; j++)
                 {
@@ -117,8 +115,7 @@ namespace DataRun
             DataTable dt2 = new DataTable();
             if (dt.Columns.Count > 0)
             {
-                int n;
-                n = dt.Columns.Count;
+                int n = dt.Columns.Count;
                 string[] s = new string[n];
                 for (int j = 0; j < n; j++)
                 {
@@ -163,8 +160,7 @@ namespace DataRun
             DataTable dt2 = new DataTable();
             if (dt.Columns.Count > 0)
             {
-                int n;
-                n = dt.Columns.Count;
+                int n = dt.Columns.Count;
                 string[] s = new string[n];
                 for (int j = 0; j < n; j++)
                 {
